@@ -118,7 +118,8 @@ internal static class Program
             using TcpClient client = new();
             // Wait returns false on timeout without throwing, so the Connected check turns a
             // timeout into a failure. A refused connection surfaces as AggregateException.
-            client.ConnectAsync("1.1.1.1", 443).Wait(TimeSpan.FromSeconds(3));
+            // SELLAVIA_PROBE_HOST points the check at another host, such as this machine in tests.
+            client.ConnectAsync(Environment.GetEnvironmentVariable("SELLAVIA_PROBE_HOST") ?? "1.1.1.1", 443).Wait(TimeSpan.FromSeconds(3));
             if (!client.Connected)
             {
                 throw new IOException("not connected");
