@@ -34,12 +34,14 @@ internal static class TinyModels
         });
     }
 
-    /// <summary>input_ids, attention_mask -> last_hidden_state [1, n, 384]: row i of the table is basis vector i.</summary>
+    /// <summary>input_ids, attention_mask -> last_hidden_state [1, n, 384]: row i of the table is basis
+    /// vector i, and zero for the special tokens and the task prefixes, so only the text's words count.</summary>
     public static byte[] TextEncoder()
     {
         int rows = 4 + Words.Length;
         var table = new float[rows * 384];
-        for (var i = 0; i < rows; i++) table[i * 384 + i] = 1;
+        string[] silent = ["▁passage", "▁query", "▁:", "▁"];
+        for (var i = 4; i < rows; i++) if (!silent.Contains(Words[i - 4])) table[i * 384 + i] = 1;
         return Model(
             [Input("input_ids", 7, 1, -1), Input("attention_mask", 7, 1, -1)],
             [Input("last_hidden_state", 1, 1, -1, 384)],
