@@ -94,6 +94,14 @@ public class ContentRulesTests
         Assert.Equal((1, false), (pdf.Pages, pdf.UsedOcr));
         Assert.Contains("forty two", pdf.Text);
 
+        // next to no text layer: a scan, read through its rendered page
+        var scanBuilder = new PdfDocumentBuilder();
+        scanBuilder.AddPage(595, 842).AddPng(TestFiles.Png(SkiaSharp.SKColors.White, "INVOICE TOTAL DUE"), new UglyToad.PdfPig.Core.PdfRectangle(20, 600, 575, 800));
+        var scan = await DocumentText.ReadAsync(scanBuilder.Build(), "pdf");
+        Assert.True(scan.UsedOcr);
+        Assert.Single(scan.PageImages);
+        Assert.Contains("INVOICE", scan.Text);
+
         await Assert.ThrowsAsync<NotSupportedException>(() => DocumentText.ReadAsync([], "exe"));
     }
 }
