@@ -36,7 +36,9 @@ public partial class SettingsWindow : Window
         SmartToggle.IsChecked = app.JevOn;
         HotkeyBox.Text = string.Join(" + ", App.Keys(app.Settings.Hotkey));
         (app.Settings.Theme switch { Theme.Light => ThemeLight, Theme.Dark => ThemeDark, _ => ThemeSystem }).IsChecked = true;
-        FoldersList.ItemsSource = app.Settings.UltraFolders.ToList();
+        // the list is only replaced when the folders changed, so a selection survives the scan's updates
+        if (FoldersList.ItemsSource is not List<string> shown || !shown.SequenceEqual(app.Settings.UltraFolders))
+            FoldersList.ItemsSource = app.Settings.UltraFolders.ToList();
         var status = app.Ultra.Status;
         UltraStatusText.Text = status.Scanning ? $"Reading {status.Done:N0} of {status.Total:N0} files"
             : app.Settings.UltraFolders.Count == 0 ? "No folders yet" : $"{status.Total:N0} files read";

@@ -46,6 +46,11 @@ public class UltraTests
         var restarted = new UltraService(settings, data, "/no/worker/here");
         Assert.Equal(3, restarted.Search("invoice").Count);
         Assert.Single(restarted.Search("alpha"));
+        // a worker that can't start skips the new file, and the scan still ends
+        File.WriteAllText(Path.Combine(docs, "new.txt"), "fresh words");
+        await restarted.Scan();
+        Assert.Equal(new UltraStatus(false, 6, 6), restarted.Status);
+        Assert.Empty(restarted.Search("fresh"));
     }
 
     [Fact]

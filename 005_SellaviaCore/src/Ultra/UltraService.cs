@@ -78,7 +78,7 @@ public sealed class UltraService(Settings settings, string dataDir, string worke
                         else index.Remove(info.FullName);
                 }
                 // a file the worker can't read, or a worker that can't start, is skipped and the scan goes on
-                catch (IOException) { }
+                catch (Exception ex) when (ex is IOException or System.ComponentModel.Win32Exception) { }
             }
             Report(new UltraStatus(true, files.Count, i + 1));
         }
