@@ -9,8 +9,8 @@ using Windows.Storage.Streams;
 
 namespace Windows.Graphics.Imaging;
 
-public enum BitmapPixelFormat { Unknown = 0, Rgba8 = 30, Bgra8 = 87 }
-public enum BitmapAlphaMode { Premultiplied = 0, Straight = 1, Ignore = 2 }
+public enum BitmapPixelFormat { Bgra8 = 87 }
+public enum BitmapAlphaMode { Premultiplied = 0, Ignore = 2 }
 public enum BitmapInterpolationMode { NearestNeighbor = 0, Linear = 1, Cubic = 2, Fant = 3 }
 public enum ExifOrientationMode { IgnoreExifOrientation = 0, RespectExifOrientation = 1 }
 public enum ColorManagementMode { DoNotColorManage = 0, ColorManageToSRgb = 1 }
@@ -180,9 +180,8 @@ public sealed class BitmapEncoder
 
     public void SetPixelData(BitmapPixelFormat format, BitmapAlphaMode alpha, uint width, uint height, double dpiX, double dpiY, byte[] pixels)
     {
-        var type = format == BitmapPixelFormat.Rgba8 ? SKColorType.Rgba8888 : SKColorType.Bgra8888;
-        var alphaType = alpha switch { BitmapAlphaMode.Ignore => SKAlphaType.Opaque, BitmapAlphaMode.Straight => SKAlphaType.Unpremul, _ => SKAlphaType.Premul };
-        _pixels = new SKBitmap(new SKImageInfo((int)width, (int)height, type, alphaType));
+        var alphaType = alpha == BitmapAlphaMode.Ignore ? SKAlphaType.Opaque : SKAlphaType.Premul;
+        _pixels = new SKBitmap(new SKImageInfo((int)width, (int)height, SKColorType.Bgra8888, alphaType));
         Marshal.Copy(pixels, 0, _pixels.GetPixels(), Math.Min(pixels.Length, _pixels.ByteCount));
     }
 

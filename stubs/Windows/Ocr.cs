@@ -24,7 +24,7 @@ public sealed class OcrEngine
     private static readonly Dictionary<string, string> Codes = new(StringComparer.OrdinalIgnoreCase)
     {
         ["sr-Cyrl"] = "srp", ["sr-Latn"] = "srp_latn", ["sr"] = "srp", ["ru"] = "rus", ["uk"] = "ukr",
-        ["bg"] = "bul", ["hr"] = "hrv", ["bs"] = "bos", ["en"] = "eng", ["de"] = "deu", ["fr"] = "fra",
+        ["bg"] = "bul", ["hr"] = "hrv", ["bs"] = "bos", ["en"] = "eng",
     };
 
     private static readonly Lazy<HashSet<string>> Installed = new(() =>
