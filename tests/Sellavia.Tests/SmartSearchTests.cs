@@ -146,7 +146,7 @@ public class SmartSearchTests
     }
 
     [Fact]
-    public async Task A_sensitive_hit_goes_by_name_only_and_the_order_is_the_models()
+    public async Task A_sensitive_hit_goes_by_name_only_and_the_models_picks_come_first()
     {
         var (listener, seen) = Answer(200, """{"choices":[{"message":{"content":"{\"picks\":[{\"n\":2,\"why\":\"x\"}]}"}}]}""");
         using (listener)
@@ -155,7 +155,8 @@ public class SmartSearchTests
 
             var kept = await SmartRefine.ContentAsync(SmartOn(), "rome trip", hits, CancellationToken.None);
 
-            Assert.Equal("/d/trip.txt", Assert.Single(kept).Path);
+            // what the model leaves out still stands, after its picks
+            Assert.Equal(["/d/trip.txt", "/d/card.png"], kept.Select(h => h.Path));
             Assert.Contains("card.png", seen.ToString());
             Assert.Contains("Rome in May", seen.ToString());
             Assert.DoesNotContain("4111", seen.ToString());

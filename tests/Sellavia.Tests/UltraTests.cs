@@ -54,6 +54,38 @@ public class UltraTests
     }
 
     [Fact]
+    public async Task A_rescan_goes_past_a_vanished_file_and_a_folder_chosen_meanwhile_is_scanned_next()
+    {
+        string data = TestFiles.TempDir(), docs = TestFiles.TempDir(), later = TestFiles.TempDir();
+        File.WriteAllText(Path.Combine(docs, "gone.txt"), "soon deleted");
+        File.WriteAllText(Path.Combine(docs, "kept.txt"), "kept words");
+        File.WriteAllText(Path.Combine(later, "added.txt"), "added words");
+        var settings = Settings.Load(data);
+        settings.UltraFolders.Add(docs);
+        var service = new UltraService(settings, data, TestFiles.WorkerPath);
+        await service.Scan();
+
+        // as the rescan starts, with its file list fixed: a file goes and a folder is chosen
+        Task? next = null;
+        service.Changed += () =>
+        {
+            if (next is not null || service.Status is not { Scanning: true, Done: 0 }) return;
+            File.Delete(Path.Combine(docs, "gone.txt"));
+            settings.UltraFolders.Add(later);
+            next = service.Scan();
+            Assert.Same(next, service.Scan());
+        };
+        await service.Scan();
+        Assert.Equal(new UltraStatus(false, 2, 2), service.Status);
+        Assert.Single(new UltraService(settings, data, TestFiles.WorkerPath).Search("kept"));
+
+        await next!;
+        Assert.Equal(new UltraStatus(false, 2, 2), service.Status);
+        Assert.Single(service.Search("added"));
+        Assert.Empty(service.Search("deleted"));
+    }
+
+    [Fact]
     public async Task With_the_text_model_a_query_finds_a_chunk_by_vector()
     {
         string data = TestFiles.TempDir(), docs = TestFiles.TempDir();

@@ -20,13 +20,14 @@ public static class SmartRefine
             .Select((e, rank) => new FileHit(e, 1.0 - rank * 0.001))];
     }
 
-    /// <summary>The hits reordered by the model, misses dropped. A hit flagged sensitive goes by its
-    /// file name alone: what was read inside it never leaves this PC.</summary>
+    /// <summary>The hits the model picks, in its order, then the others in their own. A hit flagged
+    /// sensitive goes by its file name alone: what was read inside it never leaves this PC.</summary>
     public static async Task<List<ContentHit>> ContentAsync(Settings settings, string query, List<ContentHit> hits, CancellationToken ct)
     {
         if (hits.Count == 0) return hits;
         var picks = await new JevClient(settings.GatewayKey).ChooseAsync(query,
             [.. hits.Select(h => h.Sensitive ? Path.GetFileName(h.Path) : $"{Path.GetFileName(h.Path)}: {h.Why}")], "files", ct);
-        return [.. picks.Select(p => hits[p.Index])];
+        var chosen = picks.Select(p => hits[p.Index]).ToList();
+        return [.. chosen, .. hits.Where(h => !chosen.Contains(h))];
     }
 }

@@ -25,6 +25,7 @@ public sealed class UltraService(Settings settings, string dataDir, string worke
     private readonly Lock _gate = new();
     private Dictionary<string, IndexedFile>? _index;
     private Task _scan = Task.CompletedTask;
+    private Task? _next;
     private TextEmbedder? _text;
     private ClipText? _clip;
     private bool _modelsTried;
@@ -45,13 +46,18 @@ public sealed class UltraService(Settings settings, string dataDir, string worke
         }
     }
 
-    /// <summary>Starts a scan of the Ultra folders, unless one is already running; returns it.</summary>
+    /// <summary>Starts a scan of the Ultra folders; asked while one runs, one more follows it, of the
+    /// folders as they are then. Returns the scan that ends last.</summary>
     public Task Scan()
     {
         lock (_gate)
         {
-            if (!_scan.IsCompleted) return _scan;
-            return _scan = Task.Run(ScanFolders);
+            if (_scan.IsCompleted) return _scan = Task.Run(ScanFolders);
+            return _next ??= _scan = _scan.ContinueWith(_ =>
+            {
+                lock (_gate) _next = null;
+                ScanFolders();
+            }, TaskScheduler.Default);
         }
     }
 
@@ -67,19 +73,19 @@ public sealed class UltraService(Settings settings, string dataDir, string worke
         for (var i = 0; i < files.Count; i++)
         {
             var info = new FileInfo(files[i]);
-            // unchanged since the last scan: what was read then still holds
-            if (!(index.TryGetValue(info.FullName, out var held) && held.Size == info.Length && held.Modified == info.LastWriteTimeUtc))
+            try
             {
-                try
+                // unchanged since the last scan: what was read then still holds
+                if (!(index.TryGetValue(info.FullName, out var held) && held.Size == info.Length && held.Modified == info.LastWriteTimeUtc))
                 {
                     var result = host.Analyze(info.FullName);
                     lock (_gate)
                         if (result.Kind != "failed") index[info.FullName] = new IndexedFile(info.Length, info.LastWriteTimeUtc, result);
                         else index.Remove(info.FullName);
                 }
-                // a file the worker can't read, or a worker that can't start, is skipped and the scan goes on
-                catch (Exception ex) when (ex is IOException or System.ComponentModel.Win32Exception) { }
             }
+            // a file that is gone or the worker can't read, or a worker that can't start, is skipped and the scan goes on
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception) { }
             Report(new UltraStatus(true, files.Count, i + 1));
         }
         lock (_gate)
