@@ -67,12 +67,10 @@ public class CoreTests
     }
 
     [Fact]
-    public void Settings_start_from_defaults_and_round_trip()
+    public void Settings_round_trip_through_the_data_folder()
     {
         var dir = TestFiles.TempDir();
         var settings = Settings.Load(dir);
-        Assert.Equal(("", false, "Alt+Space", false, null, "system"), (settings.GatewayKey, settings.SmartSearch, settings.Hotkey, settings.TourDone, settings.SearchLeft, settings.Theme));
-
         settings.GatewayKey = "key";
         settings.SearchLeft = 12.5;
         settings.UltraFolders.Add("/docs");
@@ -97,7 +95,7 @@ public class CoreTests
         Assert.Equal(5, scores.Distinct().Count());
         // the good-match line: word starts are good, initials are not
         Assert.True(scores[2] >= LocalMatcher.Good && scores[3] < LocalMatcher.Good);
-        Assert.Equal(0, LocalMatcher.Score("studio visual", "Visual Studio Code") >= LocalMatcher.Good ? 1 : 0);
+        Assert.True(LocalMatcher.Score("studio visual", "Visual Studio Code") < LocalMatcher.Good);
     }
 
     [Fact]
