@@ -141,7 +141,7 @@ public sealed class Analyzer : IDisposable
     {
         try
         {
-            var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+            using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
             await stream.WriteAsync(bytes.AsBuffer());
             // The write leaves the position at the end, so the stream is rewound before the
             // decoder reads it.
@@ -204,7 +204,7 @@ public sealed class Analyzer : IDisposable
                 pixels[i + 2] = (byte)((x + y) % 256);
                 pixels[i + 3] = 255;
             }
-        var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+        using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
         var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId, stream);
         encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Ignore, (uint)w, (uint)h, 96, 96, pixels);
         await encoder.FlushAsync();

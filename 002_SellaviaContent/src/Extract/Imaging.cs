@@ -15,7 +15,7 @@ public static class Imaging
 
     public static async Task<SoftwareBitmap> DecodeAsync(byte[] bytes, uint maxSide)
     {
-        var stream = await ToStream(bytes);
+        using var stream = await ToStream(bytes);
         var decoder = await BitmapDecoder.CreateAsync(stream);
         // Oriented sizes already swap width and height for rotated EXIF images, so the scale is
         // computed on the image as it will be displayed.
@@ -36,7 +36,7 @@ public static class Imaging
     /// at the parts that the camera actually pointed at.</summary>
     public static async Task<SoftwareBitmap> DecodeSquareAsync(byte[] bytes, uint size)
     {
-        var stream = await ToStream(bytes);
+        using var stream = await ToStream(bytes);
         var decoder = await BitmapDecoder.CreateAsync(stream);
         var width = (double)decoder.OrientedPixelWidth;
         var height = (double)decoder.OrientedPixelHeight;

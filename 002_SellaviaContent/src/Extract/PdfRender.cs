@@ -17,7 +17,7 @@ public static class PdfRender
     public static async Task<List<(int pageIndex, byte[] png)>> RenderAsync(byte[] bytes, IReadOnlyList<int> pageIndexes)
     {
         var results = new List<(int, byte[])>();
-        var ras = new InMemoryRandomAccessStream();
+        using var ras = new InMemoryRandomAccessStream();
         await ras.WriteAsync(bytes.AsBuffer());
         // Writing leaves the position at the end, so rewind or the loader sees no data.
         ras.Seek(0);
@@ -33,7 +33,7 @@ public static class PdfRender
         {
             if (idx >= doc.PageCount) continue;
             using var page = doc.GetPage((uint)idx);
-            var outStream = new InMemoryRandomAccessStream();
+            using var outStream = new InMemoryRandomAccessStream();
             // Only the width is fixed, at 1800 pixels.
             await page.RenderToStreamAsync(outStream, new PdfPageRenderOptions
             {
