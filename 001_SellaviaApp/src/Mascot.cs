@@ -234,7 +234,7 @@ public sealed class Mascot : Viewbox
     {
         // A new ScaleY animation replaces the running breath; ScaleX is replaced too and restarts
         // from 1.06.
-        _breath.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimationUsingKeyFrames
+        var hop = new DoubleAnimationUsingKeyFrames
         {
             Duration = TimeSpan.FromMilliseconds(420),
             KeyFrames =
@@ -245,12 +245,12 @@ public sealed class Mascot : Viewbox
                 new EasingDoubleKeyFrame(1.0, KeyTime.FromPercent(1.0),
                     new ElasticEase { Springiness = 4, Oscillations = 1 }),
             },
-        });
+        };
+        // Breathing comes back once the hop has played out, so the whole reaction shows.
+        hop.Completed += (_, _) => { if (Animated && IsVisible) Breathe(); };
+        _breath.BeginAnimation(ScaleTransform.ScaleYProperty, hop);
         _breath.BeginAnimation(ScaleTransform.ScaleXProperty,
             new DoubleAnimation(1.0, TimeSpan.FromMilliseconds(420)) { From = 1.06 });
-        // Queued at Background priority; Breathe hands off from the hop's current value, so the
-        // hop is overwritten as soon as this runs and is barely visible.
-        if (Animated && IsVisible) _ = Dispatcher.BeginInvoke(Breathe, DispatcherPriority.Background);
     }
 
     /// <summary>Animates only when on glass: a mascot nobody can see costs nothing.</summary>
@@ -264,7 +264,7 @@ public sealed class Mascot : Viewbox
 
     private void Start()
     {
-        if (FollowCursor) _followTimer.Start();
+        if (FollowCursor) _followTimer.Start(); else _followTimer.Stop();
         Breathe();
         // The first blink comes sooner, 1.2 to 3.2 s after start; later ones use the longer range
         // set in Blink.

@@ -43,7 +43,7 @@ public partial class SearchWindow : Window
 	private (int Section, int Row) _cursor = (-1, -1);
 	private Scope _scope;
 	private bool _userNavigated;
-	private bool _refining, _offline, _rateLimited;
+	private bool _refining, _offline, _rateLimited, _refineDue;
 	private static string? _keyProblem;
 	private List<SearchResult> _apps = [];
 	private List<FileHit> _folders = []; // what is shown: the local folders merged with the smart ones
@@ -52,6 +52,7 @@ public partial class SearchWindow : Window
 	private List<ContentHit> _content = [];
 	private List<FileHit> _files = [];
 	private int _visibility;
+	private Task _localSearch = Task.CompletedTask; // the folder, file and content search of the last query
 	private Point _lastMouse;
 
 	public SearchWindow()
@@ -59,8 +60,9 @@ public partial class SearchWindow : Window
 		InitializeComponent();
 		Sections.ItemsSource = _sections;
 		_pause = new DispatcherTimer { Interval = PauseBeforeRefine };
-		// Stopping first makes each pause trigger one refine.
-		_pause.Tick += async (_, _) => { _pause.Stop(); await RefineAsync(Query.Text); };
+		// Stopping first makes each pause trigger one refine. The refine reranks this query's local
+		// matches, so while they are still being searched the pause runs another round.
+		_pause.Tick += async (_, _) => { if (!_localSearch.IsCompleted) return; _pause.Stop(); await RefineAsync(Query.Text); };
 		Deactivated += (_, _) => HideSearch();
 		PreviewKeyDown += OnKey;
 		App.Instance.StateChanged += UpdateStatus;
@@ -77,6 +79,12 @@ public partial class SearchWindow : Window
 		{
 			Search(); // the recent searches can have changed since the last time the window was open
 		}
+		else if (_refineDue)
+		{
+			_pause.Start();
+		}
+
+		_refineDue = false;
 
 		Show(); Activate();
 		Motion.In(Surface, 6, 0.985);
@@ -85,8 +93,10 @@ public partial class SearchWindow : Window
 
 	public void HideSearch()
 	{
-		// Cancelled even when already hidden, so no refine outlives the window.
+		// Cancelled even when already hidden, so no refine outlives the window; one still in its
+		// pause starts again when the window is shown.
 		_refine?.Cancel();
+		if (_pause.IsEnabled) { _pause.Stop(); _refineDue = true; }
 		if (!IsVisible)
 		{
 			return;
@@ -107,10 +117,13 @@ public partial class SearchWindow : Window
 
 		// A remembered spot counts only while its top middle is still on some screen;
 		// otherwise the window opens centred near the top of the work area.
-		var virtualScreen = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
+		// Each screen's bounds in the window's units; the desktop's bounding box has gaps where
+		// screens differ in size.
+		double scale = SystemParameters.VirtualScreenWidth / System.Windows.Forms.SystemInformation.VirtualScreen.Width;
+		var screens = System.Windows.Forms.Screen.AllScreens.Select(s => new Rect(s.Bounds.X * scale, s.Bounds.Y * scale, s.Bounds.Width * scale, s.Bounds.Height * scale));
 		// The top middle is checked 60 units below the top edge, so a spot with only a sliver on a
 		// screen is not reused.
-		if (settings.SearchLeft is double left && settings.SearchTop is double top && virtualScreen.Contains(new Point(left + Width / 2, top + 60)))
+		if (settings.SearchLeft is double left && settings.SearchTop is double top && screens.Any(s => s.Contains(new Point(left + Width / 2, top + 60))))
 		{
 			Left = left; Top = top;
 			FitHeight();
@@ -204,7 +217,7 @@ public partial class SearchWindow : Window
 		var cts = _fileSearch = new CancellationTokenSource();
 		var snapshot = FileIndex.Entries;
 		var service = App.Instance.Ultra;
-		_ = Task.Run(() =>
+		_localSearch = Task.Run(() =>
 			{
 				var folders = FileMatcher.Search(snapshot, query, true, 12);
 
@@ -265,7 +278,8 @@ public partial class SearchWindow : Window
 		}
 		finally
 		{
-			_refining = false; UpdateStatus();
+			// A refine cancelled by a newer one leaves the flag to it.
+			if (ct == _refine?.Token) { _refining = false; UpdateStatus(); }
 		}
 
 		// Keep the shown matches while a call is out, and say so if the remote could not be reached.

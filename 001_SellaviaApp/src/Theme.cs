@@ -130,6 +130,6 @@ internal static class Theme
         object? v = Registry.GetValue(
             @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize",
             "SystemUsesLightTheme", 0);
-        return v is not int i || i != 0;
+        return v is int i && i != 0;
     }
 }
