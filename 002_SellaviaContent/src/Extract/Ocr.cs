@@ -62,7 +62,7 @@ public static class Ocr
     {
         if (!Available) return "";
         // The image is shrunk to the recognizer's size limit before any engine sees it.
-        var bitmap = await Imaging.DecodeAsync(image, OcrEngine.MaxImageDimension);
+        using var bitmap = await Imaging.DecodeAsync(image, OcrEngine.MaxImageDimension);
         var best = "";
         var score = 0.0;
         foreach (var engine in Engines.Value)
