@@ -45,14 +45,14 @@ public static class Imaging
         var factor = size / Math.Min(width, height);
         // Max with size guards against rounding leaving a scaled side one pixel short of the crop,
         // which would push Bounds past the image.
-        var side = Math.Max(size, (uint)Math.Round(width * factor));
-        var top = Math.Max(size, (uint)Math.Round(height * factor));
+        var scaledWidth = Math.Max(size, (uint)Math.Round(width * factor));
+        var scaledHeight = Math.Max(size, (uint)Math.Round(height * factor));
         var transform = new BitmapTransform
         {
-            ScaledWidth = side,
-            ScaledHeight = top,
+            ScaledWidth = scaledWidth,
+            ScaledHeight = scaledHeight,
             InterpolationMode = BitmapInterpolationMode.Cubic,
-            Bounds = new BitmapBounds { X = (side - size) / 2, Y = (top - size) / 2, Width = size, Height = size },
+            Bounds = new BitmapBounds { X = (scaledWidth - size) / 2, Y = (scaledHeight - size) / 2, Width = size, Height = size },
         };
         return await Get(decoder, transform);
     }
