@@ -196,10 +196,10 @@ public sealed class Mascot : Viewbox
         var reach = Math.Min(1d, dist / 400d) * 2.4; // px of the 100-unit viewBox
         // Under one pixel the direction is undefined, so the pupils head back to rest instead of
         // dividing by zero.
-        var gravity = dist < 1d ? 0d : dy / dist;
+        var vertical = dist < 1d ? 0d : dy / dist;
         var tx = dist < 1d ? 0d : dx / dist * reach;
         // Vertical travel is 80% of horizontal, fitting eyes that are wider than tall.
-        var ty = dist < 1d ? 0d : gravity * reach * 0.80;
+        var ty = dist < 1d ? 0d : vertical * reach * 0.80;
         // Each tick closes 20% of the remaining gap, an exponential ease that never overshoots.
         _pupils.X += (tx - _pupils.X) * 0.20;
         _pupils.Y += (ty - _pupils.Y) * 0.20;
@@ -295,20 +295,20 @@ public sealed class Mascot : Viewbox
     private void Blink()
     {
         // Mostly a single blink, one time in four a double one, at an irregular interval.
-        var droop = Rng.Next(4) == 0;
+        var doubleBlink = Rng.Next(4) == 0;
         var blink = new DoubleAnimationUsingKeyFrames
         {
-            Duration = TimeSpan.FromMilliseconds(droop ? 520 : 190),
+            Duration = TimeSpan.FromMilliseconds(doubleBlink ? 520 : 190),
             KeyFrames =
             {
                 new EasingDoubleKeyFrame(0.08, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(80))),
                 new EasingDoubleKeyFrame(1.0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(190))),
             },
         };
-        // A droop closes the eyes a second time.
-        if (droop)
+        // A double blink closes the eyes a second time.
+        if (doubleBlink)
         {
-            // The second closure repeats the first at 330 and 520 ms, so a droop runs 520 ms
+            // The second closure repeats the first at 330 and 520 ms, so a double blink runs 520 ms
             // against 190 ms for a single blink.
             blink.KeyFrames.Add(new EasingDoubleKeyFrame(0.08, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(330))));
             blink.KeyFrames.Add(new EasingDoubleKeyFrame(1.0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(520))));

@@ -51,7 +51,7 @@ public partial class SearchWindow : Window
 	private List<FileHit> _jevFolders = []; // from smart search
 	private List<ContentHit> _content = [];
 	private List<FileHit> _files = [];
-	private int _visibility;
+	private int _visibilityVersion;
 	private Task _localSearch = Task.CompletedTask; // the folder, file and content search of the last query
 	private Point _lastMouse;
 
@@ -73,7 +73,7 @@ public partial class SearchWindow : Window
 	public void ShowSearch()
 	{
 		// A newer version cancels the hide scheduled by an earlier fade-out.
-		_visibility++;
+		_visibilityVersion++;
 		PlaceWindow();
 		if (Query.Text.Length == 0)
 		{
@@ -104,10 +104,10 @@ public partial class SearchWindow : Window
 
 		// Both showing and hiding bump this counter, so a fade-out that ends after the window was
 		// shown again sees a newer value and leaves it visible.
-		int version = ++_visibility;
+		int version = ++_visibilityVersion;
 
 		// Show again before the leave is over and nothing is left to hide.
-		Motion.Out(Surface, () => { if (version == _visibility) Hide(); }, 0.985);
+		Motion.Out(Surface, () => { if (version == _visibilityVersion) Hide(); }, 0.985);
 	}
 
 	// Open where the user last left it.
@@ -496,7 +496,7 @@ public partial class SearchWindow : Window
 		else if (_offline) { glyph = "Icon.WifiOff"; text = "Offline: showing matches from this PC"; busy = false; }
 		else if (status.Running) { glyph = "Icon.RefreshCw"; text = status.Progress ?? "Indexing..."; busy = true; }
 		else if (!FileIndex.Ready) { glyph = "Icon.RefreshCw"; text = "Indexing folders and files..."; busy = true; }
-		else if (app.Ultra.Status is { Scanning: true, Total: > 0 } fs) { glyph = "Icon.ScanSearch"; text = $"Ultra Search: reading {fs.Done:N0} of {fs.Total:N0} files"; busy = true; }
+		else if (app.Ultra.Status is { Scanning: true, Total: > 0 } ultra) { glyph = "Icon.ScanSearch"; text = $"Ultra Search: reading {ultra.Done:N0} of {ultra.Total:N0} files"; busy = true; }
 		else if (app.Settings.GatewayKey.Length == 0) { glyph = "Icon.Sparkles"; text = "Add a key in Settings for Smart search"; busy = false; }
 		else if (!app.JevOn) { glyph = "Icon.WifiOff"; text = "Smart search is off: matching names only"; busy = false; }
 		else
