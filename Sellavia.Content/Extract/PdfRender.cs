@@ -1,4 +1,3 @@
-// src/Sellavia.Content/Extract/PdfRender.cs
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices.WindowsRuntime;

@@ -100,12 +100,12 @@ public sealed partial class ClipText: IDisposable
         var ids = new List<int> { Start };
         foreach (Match match in Pieces().Matches(normalized))
         {
-            var word = string.Concat(Encoding.UTF8.GetBytes(match.Value!).Select(b => ByteToChar[b]));
+            var word = string.Concat(Encoding.UTF8.GetBytes(match.Value).Select(b => ByteToChar[b]));
             foreach (string piece in Bpe(word))
             {
                 // A piece missing from the vocabulary is encoded as the end token rather than
                 // dropped.
-                ids.Add(_vocab!.TryGetValue(piece, out int id) ? id : End);
+                ids.Add(_vocab.TryGetValue(piece, out int id) ? id : End);
                 // Stops at 76 ids so the closing end token still fits inside the 77-token window;
                 // the outer check below ends the word loop as well.
                 if (ids.Count >= MaxTokens - 1) break;
@@ -134,7 +134,7 @@ public sealed partial class ClipText: IDisposable
         {
             var ranked = -1; var rank = int.MaxValue;
             for (var i = 0; i < pieces.Count - 1; i++)
-                if (_ranks!.TryGetValue((pieces[i], pieces[i + 1]), out int r) && r < rank) { ranked = i; rank = r; }
+                if (_ranks.TryGetValue((pieces[i], pieces[i + 1]), out int r) && r < rank) { ranked = i; rank = r; }
             if (ranked < 0) break;
 
             string left = pieces[ranked], right = pieces[ranked + 1];
